@@ -1,0 +1,35 @@
+/*
+ * Stand-in for the Unity engine: time, logging and the player's data folder.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace UnityEngine {
+    public static class Time {
+        private static readonly Stopwatch _clock = Stopwatch.StartNew();
+
+        /// <summary>
+        /// Real seconds since the program started, whatever the time scale.
+        /// </summary>
+        public static float unscaledTime {
+            get { return (float)_clock.Elapsed.TotalSeconds; }
+        }
+    }
+
+    public static class Debug {
+        public static void LogWarning(object message) {
+            Console.Error.WriteLine(message);
+        }
+    }
+
+    public static class Application {
+        /// <summary>
+        /// A Data folder inside the program's base directory, as a player's data folder lies
+        /// inside its install folder.
+        /// </summary>
+        public static string dataPath {
+            get { return Path.Combine(AppContext.BaseDirectory, "Data"); }
+        }
+    }
+}
