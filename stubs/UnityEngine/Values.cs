@@ -22,8 +22,27 @@ namespace UnityEngine {
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
         public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
 
+        public Vector3 normalized {
+            get {
+                float length = (float)Math.Sqrt(Dot(this, this));
+                return new Vector3(x / length, y / length, z / length);
+            }
+        }
+
         public static float Dot(Vector3 a, Vector3 b) {
             return a.x * b.x + a.y * b.y + a.z * b.z;
+        }
+
+        public static Vector3 Cross(Vector3 a, Vector3 b) {
+            return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        }
+
+        public static Vector3 operator +(Vector3 a, Vector3 b) {
+            return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        }
+
+        public static Vector3 operator *(Vector3 a, float d) {
+            return new Vector3(a.x * d, a.y * d, a.z * d);
         }
     }
 
@@ -42,8 +61,38 @@ namespace UnityEngine {
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
+        /// <summary>
+        /// The rotation whose forward is the given direction and whose up lies in the plane of
+        /// forward and upwards. The basis is left-handed as in Unity: right is Cross(upwards,
+        /// forward), so looking along +x with up +y has right -z.
+        /// </summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) {
-            return identity;
+            Vector3 f = forward.normalized;
+            Vector3 r = Vector3.Cross(upwards, f).normalized;
+            Vector3 u = Vector3.Cross(f, r);
+            // The rotation matrix has columns r, u, f; this is its quaternion, taken from the
+            // largest of the four candidates so that the square root stays well away from zero.
+            float trace = r.x + u.y + f.z;
+            if (trace > 0f) {
+                float s = (float)Math.Sqrt(trace + 1f) * 2f;
+                return new Quaternion((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, 0.25f * s);
+            }
+            if (r.x > u.y && r.x > f.z) {
+                float s = (float)Math.Sqrt(1f + r.x - u.y - f.z) * 2f;
+                return new Quaternion(0.25f * s, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s);
+            }
+            if (u.y > f.z) {
+                float s = (float)Math.Sqrt(1f + u.y - r.x - f.z) * 2f;
+                return new Quaternion((u.x + r.y) / s, 0.25f * s, (f.y + u.z) / s, (f.x - r.z) / s);
+            }
+            float t = (float)Math.Sqrt(1f + f.z - r.x - u.y) * 2f;
+            return new Quaternion((f.x + r.z) / t, (f.y + u.z) / t, 0.25f * t, (r.y - u.x) / t);
+        }
+
+        public static Vector3 operator *(Quaternion rotation, Vector3 point) {
+            Vector3 q = new Vector3(rotation.x, rotation.y, rotation.z);
+            Vector3 t = Vector3.Cross(q, point) * 2f;
+            return point + t * rotation.w + Vector3.Cross(q, t);
         }
     }
 
