@@ -94,17 +94,33 @@ namespace UnityEngine {
     }
 
     public class MonoBehaviour : Behaviour {
+        private static readonly List<IEnumerator> _coroutines = new List<IEnumerator>();
+
+        /// <summary>
+        /// Runs the coroutine to its first yield before it returns, as Unity does.
+        /// </summary>
         public void StartCoroutine(IEnumerator routine) {
+            if (routine.MoveNext()) {
+                _coroutines.Add(routine);
+            }
         }
 
+        /// <summary>
+        /// Runs one frame of the host: resumes each coroutine whose yielded AsyncOperation is done;
+        /// any other yield, null among them, waits one frame.
+        /// </summary>
         public static void RunFrame() {
+            foreach (IEnumerator routine in _coroutines.ToArray()) {
+                AsyncOperation operation = routine.Current as AsyncOperation;
+                if ((operation == null || operation.isDone) && !routine.MoveNext()) {
+                    _coroutines.Remove(routine);
+                }
+            }
         }
     }
 
-    public class AsyncOperation {
-        public virtual bool isDone {
-            get { return true; }
-        }
+    public abstract class AsyncOperation {
+        public abstract bool isDone { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
