@@ -26,7 +26,9 @@ namespace Tests {
             Stopwatch waited = Stopwatch.StartNew();
             while (true) {
                 try {
-                    new TcpClient().Connect(new Uri(Url).Host, new Uri(Url).Port);
+                    using (TcpClient client = new TcpClient()) {
+                        client.Connect(IPAddress.Loopback, new Uri(Url).Port);
+                    }
                     return;
                 } catch (SocketException) when (waited.Elapsed.TotalSeconds < 30) {
                     Thread.Sleep(50);
