@@ -44,6 +44,14 @@ namespace Tests {
                     Assert.InRange(actual, (dir[axis] + 1) * 127.5 - 3, (dir[axis] + 1) * 127.5 + 3);
                 }
             }
+
+            // A camera on automatic aspect still follows the screen after a capture.
+            camera.targetTexture = null;
+            camera.ResetAspect();
+            capture.Capture(null, 512);
+            Screen.SetResolution(1000, 500, false);
+            Assert.Equal(2f, camera.aspect);
+            Screen.SetResolution(1920, 1080, false);
         }
 
         [Fact]

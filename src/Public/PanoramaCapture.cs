@@ -216,7 +216,8 @@ namespace Public {
         /// <summary>
         /// Temporarily turns the caller's camera into a 90° square camera aimed at each cube face,
         /// so each render covers exactly one face; the finally block restores target, rotation,
-        /// field of view, aspect and the active render texture even if rendering throws.
+        /// field of view, aspect (left automatic when it matches the automatic one) and the active
+        /// render texture even if rendering throws.
         /// </summary>
         private static Color32[][] RenderCubemap(Camera camera, int size) {
             Color32[][] faces = new Color32[6][];
@@ -252,7 +253,10 @@ namespace Public {
                 camera.targetTexture = previousTarget;
                 camera.transform.rotation = rotation;
                 camera.fieldOfView = fieldOfView;
-                camera.aspect = aspect;
+                camera.ResetAspect();
+                if (camera.aspect != aspect) {
+                    camera.aspect = aspect;
+                }
                 RenderTexture.active = previousActive;
                 if (renderTexture != null) {
                     RenderTexture.ReleaseTemporary(renderTexture);

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Unity engine: time, logging and the player's data folder.
+ * Stand-in for the Unity engine: time, logging, the screen and the player's data folder.
  */
 using System;
 using System.Diagnostics;
@@ -20,6 +20,20 @@ namespace UnityEngine {
     public static class Debug {
         public static void LogWarning(object message) {
             Console.Error.WriteLine(message);
+        }
+    }
+
+    public static class Screen {
+        public static int width { get; private set; } = 1920;
+
+        public static int height { get; private set; } = 1080;
+
+        /// <summary>
+        /// Stands in for a window resize; takes effect at once.
+        /// </summary>
+        public static void SetResolution(int width, int height, bool fullscreen) {
+            Screen.width = width;
+            Screen.height = height;
         }
     }
 

@@ -26,7 +26,19 @@ namespace UnityEngine {
         /// </summary>
         public float fieldOfView { get; set; } = 60f;
 
-        public float aspect { get; set; } = 16f / 9f;
+        private float? _aspect;
+
+        /// <summary>
+        /// Follows targetTexture, else the screen, until set; ResetAspect makes it follow again.
+        /// </summary>
+        public float aspect {
+            get { return _aspect ?? (targetTexture != null ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height); }
+            set { _aspect = value; }
+        }
+
+        public void ResetAspect() {
+            _aspect = null;
+        }
 
         public RenderTexture targetTexture { get; set; }
 
