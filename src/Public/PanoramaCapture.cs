@@ -63,7 +63,7 @@ namespace Public {
         /// Written first in every file, before the IHDR chunk.
         /// </summary>
         private static readonly byte[] _pngSignature = new byte[] {
-            (byte)137, (byte)80, (byte)78, (byte)71, (byte)13, (byte)10, (byte)26, (byte)10
+            137, 80, 78, 71, 13, 10, 26, 10
         };
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Public {
         /// </summary>
         public static int ClampFaceSize(int value) {
             value = Mathf.Clamp(value, 512, 2048);
-            return Mathf.Max(512, Mathf.RoundToInt((float)value / 512f) * 512);
+            return Mathf.Max(512, Mathf.RoundToInt(value / 512f) * 512);
         }
 
         public bool IsCapturing() {
@@ -242,7 +242,7 @@ namespace Public {
                     // ReadPixels copies from whatever RenderTexture.active is, so it must point at
                     // the face texture after each Render.
                     RenderTexture.active = renderTexture;
-                    texture.ReadPixels(new Rect(0f, 0f, (float)size, (float)size), 0, 0);
+                    texture.ReadPixels(new Rect(0f, 0f, size, size), 0, 0);
                     texture.Apply(false);
                     faces[face] = texture.GetPixels32();
                 }
@@ -313,7 +313,7 @@ namespace Public {
             for (int x = 0; x < width; x++) {
                 // Column centres span -π to π; with width 4096, x = 0 gives about -π and x = 2048
                 // gives about 0, which faces forward.
-                float longitude = (((float)x + 0.5f) / (float)width) * Mathf.PI * 2f - Mathf.PI;
+                float longitude = ((x + 0.5f) / width) * Mathf.PI * 2f - Mathf.PI;
                 sinLon[x] = Mathf.Sin(longitude);
                 cosLon[x] = Mathf.Cos(longitude);
             }
@@ -360,7 +360,7 @@ namespace Public {
         private static void FillRow(byte[] row, Color32[][] facePixels, int faceSize, int width, int height, int y, float[] sinLon, float[] cosLon) {
             row[0] = 0;
             int index = 1;
-            float latitude = (((float)y + 0.5f) / (float)height) * Mathf.PI - (Mathf.PI / 2f);
+            float latitude = ((y + 0.5f) / height) * Mathf.PI - (Mathf.PI / 2f);
             float sinLat = Mathf.Sin(latitude);
             float cosLat = Mathf.Cos(latitude);
             for (int x = 0; x < width; x++) {
@@ -383,8 +383,8 @@ namespace Public {
             if (weight > 0.0001f) {
                 float u = ((Vector3.Dot(dir, _cubemapRights[face]) / weight) + 1f) * 0.5f;
                 float v = ((Vector3.Dot(dir, _cubemapUps[face]) / weight) + 1f) * 0.5f;
-                int pixelX = Mathf.Clamp(Mathf.RoundToInt(u * (float)(faceSize - 1)), 0, faceSize - 1);
-                int pixelY = Mathf.Clamp(Mathf.RoundToInt(v * (float)(faceSize - 1)), 0, faceSize - 1);
+                int pixelX = Mathf.Clamp(Mathf.RoundToInt(u * (faceSize - 1)), 0, faceSize - 1);
+                int pixelY = Mathf.Clamp(Mathf.RoundToInt(v * (faceSize - 1)), 0, faceSize - 1);
                 return facePixels[face][pixelY * faceSize + pixelX];
             }
 
