@@ -331,10 +331,10 @@ namespace Public {
                 // compressed bytes into idatStream without closing it; the Adler trailer can then
                 // follow.
                 using (DeflateStream deflateStream = new DeflateStream(idatStream, CompressionMode.Compress, true)) {
-                    for (int output_y = 0; output_y < height; output_y++) {
+                    for (int outputY = 0; outputY < height; outputY++) {
                         // PNG rows run from the top, while latitude grows with y, so the first
                         // written row samples y = height - 1, which lies near straight up.
-                        int sampleY = height - 1 - output_y;
+                        int sampleY = height - 1 - outputY;
                         FillRow(row, facePixels, faceSize, width, height, sampleY, sinLon, cosLon);
                         // The checksum covers the uncompressed bytes, filter bytes included, in
                         // the same order they are compressed.
@@ -476,8 +476,8 @@ namespace Public {
             uint upperSum = (adler >> 16) & 0xFFFFU;
             int end = offset + count;
             while (offset < end) {
-                int blockEnd = Math.Min(end - offset, 5552);
-                for (int i = 0; i < blockEnd; i++) {
+                int blockLength = Math.Min(end - offset, 5552);
+                for (int i = 0; i < blockLength; i++) {
                     lowerSum += data[offset++];
                     upperSum += lowerSum;
                 }
