@@ -11,10 +11,8 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace Public {
     public partial class PanoramaCapture : MonoBehaviour {
