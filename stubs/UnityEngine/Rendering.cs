@@ -59,9 +59,9 @@ namespace UnityEngine {
             float tanY = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
             float tanX = tanY * aspect;
             for (int y = 0; y < target.height; y++) {
-                float upOffset = (((float)y + 0.5f) / (float)target.height * 2f - 1f) * tanY;
+                float upOffset = ((y + 0.5f) / target.height * 2f - 1f) * tanY;
                 for (int x = 0; x < target.width; x++) {
-                    float rightOffset = (((float)x + 0.5f) / (float)target.width * 2f - 1f) * tanX;
+                    float rightOffset = ((x + 0.5f) / target.width * 2f - 1f) * tanX;
                     Vector3 dir = (forward + right * rightOffset + up * upOffset).normalized;
                     target.pixels[y * target.width + x] = new Color32(ToByte(dir.x), ToByte(dir.y), ToByte(dir.z), 255);
                 }
